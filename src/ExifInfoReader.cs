@@ -92,8 +92,9 @@ namespace RENREREL.Materials
             // Zero or negative exposure is skipped, which also avoids dividing by zero below.
             if (seconds <= 0) return;
 
-            // 快門常是 1/125 這類分數，轉成小數會難看；小於 1 秒就以分數呈現。
-            var text = seconds < 1
+            // 快門常是 1/125 這類分數，轉成小數會難看；1/4 秒以下以分數呈現。
+            // 更長的（如 0.8 秒）取倒數再捨入會變成 1/1，所以用小數。
+            var text = seconds <= 0.25
                 ? $"1/{Math.Round(1 / seconds)} 秒"
                 : $"{seconds:0.##} 秒";
             entries.Add(new ExifEntry("快門", text));

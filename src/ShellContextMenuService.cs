@@ -41,7 +41,11 @@ internal static class ShellContextMenuService
     /// Unlike IsInstalled, any single leftover verb key counts, whatever executable it points to.
     /// </summary>
     public static bool HasExistingRegistration() =>
-        Extensions.Any(ext => Registry.CurrentUser.OpenSubKey(VerbKeyPath(ext)) is not null);
+        Extensions.Any(ext =>
+        {
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(VerbKeyPath(ext));
+            return key is not null;
+        });
 
     public static void Install()
     {
