@@ -21,23 +21,23 @@ namespace RENREREL.Materials
         /// </summary>
         public static readonly IReadOnlyList<ExifFieldDefinition> Fields = new[]
         {
-            new ExifFieldDefinition("Make", "相機廠商", p => p.RemoveValue(ImageMagick.ExifTag.Make)),
-            new ExifFieldDefinition("Model", "相機型號", p => p.RemoveValue(ImageMagick.ExifTag.Model)),
-            new ExifFieldDefinition("LensModel", "鏡頭型號", p => p.RemoveValue(ImageMagick.ExifTag.LensModel)),
+            new ExifFieldDefinition("Make", "相機廠商", p => p.RemoveValue(ExifTag.Make)),
+            new ExifFieldDefinition("Model", "相機型號", p => p.RemoveValue(ExifTag.Model)),
+            new ExifFieldDefinition("LensModel", "鏡頭型號", p => p.RemoveValue(ExifTag.LensModel)),
             new ExifFieldDefinition("DateTaken", "拍攝時間", p =>
             {
                 // All three date tags are removed so no capture or modification time survives in
                 // the output.
-                p.RemoveValue(ImageMagick.ExifTag.DateTimeOriginal);
-                p.RemoveValue(ImageMagick.ExifTag.DateTimeDigitized);
-                p.RemoveValue(ImageMagick.ExifTag.DateTime);
+                p.RemoveValue(ExifTag.DateTimeOriginal);
+                p.RemoveValue(ExifTag.DateTimeDigitized);
+                p.RemoveValue(ExifTag.DateTime);
             }),
-            new ExifFieldDefinition("ExposureTime", "快門", p => p.RemoveValue(ImageMagick.ExifTag.ExposureTime)),
-            new ExifFieldDefinition("FNumber", "光圈", p => p.RemoveValue(ImageMagick.ExifTag.FNumber)),
-            new ExifFieldDefinition("Iso", "ISO", p => p.RemoveValue(ImageMagick.ExifTag.ISOSpeedRatings)),
-            new ExifFieldDefinition("FocalLength", "焦距", p => p.RemoveValue(ImageMagick.ExifTag.FocalLength)),
-            new ExifFieldDefinition("Orientation", "方向", p => p.RemoveValue(ImageMagick.ExifTag.Orientation)),
-            new ExifFieldDefinition("Software", "軟體／App", p => p.RemoveValue(ImageMagick.ExifTag.Software)),
+            new ExifFieldDefinition("ExposureTime", "快門", p => p.RemoveValue(ExifTag.ExposureTime)),
+            new ExifFieldDefinition("FNumber", "光圈", p => p.RemoveValue(ExifTag.FNumber)),
+            new ExifFieldDefinition("Iso", "ISO", p => p.RemoveValue(ExifTag.ISOSpeedRatings)),
+            new ExifFieldDefinition("FocalLength", "焦距", p => p.RemoveValue(ExifTag.FocalLength)),
+            new ExifFieldDefinition("Orientation", "方向", p => p.RemoveValue(ExifTag.Orientation)),
+            new ExifFieldDefinition("Software", "軟體／App", p => p.RemoveValue(ExifTag.Software)),
             new ExifFieldDefinition("Gps", "GPS 座標", RemoveAllGpsTags),
         };
 
@@ -52,7 +52,7 @@ namespace RENREREL.Materials
             {
                 // Matching by name prefix catches every GPS tag, including ones not listed
                 // individually, so new GPS tags need no entry here.
-                if (value.Tag.ToString().StartsWith("GPS", System.StringComparison.Ordinal))
+                if (value.Tag.ToString().StartsWith("GPS", StringComparison.Ordinal))
                     profile.RemoveValue(value.Tag);
             }
         }
