@@ -449,12 +449,8 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    // Copied into locals so the Task.Run lambda captures plain values rather than
-                    // reading the item from a worker thread.
-                    var service = _conversionService;
-                    var filePath = item.SourcePath;
                     var output = await Task.Run(
-                        () => service.ConvertImage(filePath, outputDirectory, format, quality, autoOrient, keepMetadata, removedExifFieldKeys, itemCancellationToken),
+                        () => _conversionService.ConvertImage(item.SourcePath, outputDirectory, format, quality, autoOrient, keepMetadata, removedExifFieldKeys, itemCancellationToken),
                         itemCancellationToken);
                     var outputBytes = new FileInfo(output).Length;
 
